@@ -121,7 +121,7 @@ internal static class Installer {
     static void Build(string dir, bool check, Action<int, string> progress, CancellationToken stop) {
         // Runs the bundled python on build.py; -B skips bytecode files and -u unbuffers output so
         // lines arrive as printed.
-        var start = new ProcessStartInfo(Path.Combine(dir, "python", "python.exe"), "-B -u build.py" + (check ? " --check" : "")) { WorkingDirectory = dir, EnvironmentVariables = { { "VSCMD_SKIP_SENDTELEMETRY", "1" }, { "DOTNET_CLI_TELEMETRY_OPTOUT", "1" }, { "VCToolsTelemetryOptOut", "1" } }, CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo(Path.Combine(dir, "python", "python.exe"), "-B -u build.py" + (check ? " --check" : "")) { WorkingDirectory = dir, EnvironmentVariables = { ["VSCMD_SKIP_SENDTELEMETRY"] = "1", ["DOTNET_CLI_TELEMETRY_OPTOUT"] = "1", ["VCToolsTelemetryOptOut"] = "1" }, CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         start.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8"; start.StandardOutputEncoding = Encoding.UTF8;
         string detail = "Build failed. See " + Path.Combine(Cache, "build.log");
         // The check run overwrites build.log and the full build appends to it, so one log holds
