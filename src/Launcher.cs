@@ -134,8 +134,9 @@ internal sealed class Launcher : Form {
   }
   /// <summary>
   /// Shell execution lets the guide text file and the player folder open in their default handlers.
+  /// Mono's shell execution fails for anything that is not a program, so on Unix xdg-open runs them.
   /// </summary>
-  void Open(string path){try{Process.Start(new ProcessStartInfo(path){UseShellExecute=true});}catch(Exception ex){ShowError(ex);}}
+  void Open(string path){try{Process.Start(Environment.OSVersion.Platform==PlatformID.Unix?new ProcessStartInfo("xdg-open","\""+path+"\""):new ProcessStartInfo(path){UseShellExecute=true});}catch(Exception ex){ShowError(ex);}}
   void ShowError(Exception ex){MessageBox.Show(this,ex.Message,Text,MessageBoxButtons.OK,MessageBoxIcon.Warning);} 
   void Choose(bool folder){
     string path;
