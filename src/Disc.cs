@@ -29,7 +29,7 @@ internal sealed class Disc : IDisposable {
                 // Each candidate start is tested 32 sectors in; the first one carrying the magic
                 // text wins, and its root table sector and size, at bytes 20 and 24, seed the
                 // walk.
-                long magic = start + 32L * 2048L;
+                long magic = start + 32L * Sector;
                 if (magic + Sector > image.Length) continue;
                 byte[] pvd = Fetch(magic, Sector);
                 if (Encoding.ASCII.GetString(pvd, 0, 20) != "MICROSOFT*XBOX*MEDIA") continue;
