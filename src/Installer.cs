@@ -191,8 +191,8 @@ internal static class Installer {
                     if (row[1] != row[0]) continue;
                     byte[] data = disc.Read(row[1], int.Parse(row[2]));
                     if (Hash(data) != row[3]) throw new InvalidDataException("Original file differs: " + row[1] + ". Select a clean US copy.");
-                    string output = Path.Combine(dir, "game", row[0]), parent = Path.GetDirectoryName(output);
-                    Directory.CreateDirectory(parent);
+                    string output = Path.Combine(dir, "game", row[0]);
+                    Directory.CreateDirectory(Path.GetDirectoryName(output));
                     File.WriteAllBytes(output, data);
                 }
             }
@@ -214,7 +214,7 @@ internal static class Installer {
     public static void CheckWritable(string folder) {
         // The probe file uses DeleteOnClose so nothing is left behind. IO and access errors become
         // an IOException with guidance, and anything else is rethrown unchanged.
-        try { Directory.CreateDirectory(folder); string dir = folder; Guid name = Guid.NewGuid(); using (new FileStream(Path.Combine(dir, name.ToString("N") + ".tmp"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.DeleteOnClose)) { } }
+        try { Directory.CreateDirectory(folder); using (new FileStream(Path.Combine(folder, Guid.NewGuid().ToString("N") + ".tmp"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.DeleteOnClose)) { } }
         catch (Exception error) { if (!(error is IOException) && !(error is UnauthorizedAccessException)) throw; throw new IOException("Extract the whole ZIP into a writable folder. Rebirth needs to save files beside the launcher. " + error.Message, error); }
     }
     /// <summary>
