@@ -128,7 +128,7 @@ internal sealed class Launcher : Form {
     if(playing || cancel!=null)return;playing=true;main.Enabled=false;second.Enabled=false;heading.Text="Starting Rebirth";detail.Text="Checking game files and loading your portable profile…";
     // A nonzero exit code is turned into an exception so it reaches the same error path as launch
     // failures.
-    try{Task<int> game=Task.Run(()=>Installer.Play());Task first=await Task.WhenAny(game,Task.Delay(1200));if(!ReferenceEquals(first,game))Hide();int code=await game;if(code!=0)throw new InvalidOperationException("Game exited with code "+code+". Check the logs in your player folder and verify files.");}
+    try{Task<int> game=Task.Run(()=>Installer.Play());if(!ReferenceEquals(await Task.WhenAny(game,Task.Delay(1200)),game))Hide();int code=await game;if(code!=0)throw new InvalidOperationException("Game exited with code "+code+". Check the logs in your player folder and verify files.");}
     catch(Exception ex){if(!IsDisposed){if(ex is InvalidDataException)repair=true;Show();ShowError(ex);}}
     finally{playing=false;if(!IsDisposed){Show();SetIdle();Activate();}}
   }
